@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using Microsoft.Windows.ApplicationModel.DynamicDependency;
 using Microsoft.Windows.ApplicationModel.WindowsAppRuntime;
-using Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Bootstrap;
 
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
@@ -32,7 +31,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         /// Runs when the module loads, before any code in the assembly, so the runtime is ready
         /// before startup.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
             Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
