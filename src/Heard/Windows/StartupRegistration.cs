@@ -2,10 +2,7 @@ using System.IO;
 using System.Net.Http;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
-using NotificationManager = Microsoft.Windows.AppNotifications.AppNotificationManager;
-using NotificationInvocation = Microsoft.Windows.AppNotifications.AppNotificationActivatedEventArgs;
-using NotificationSetting = Microsoft.Windows.AppNotifications.AppNotificationSetting;
-using Toast = Microsoft.Windows.AppNotifications.AppNotification;
+using Microsoft.Windows.AppNotifications;
 
 namespace Heard.Windows;
 
@@ -53,9 +50,9 @@ internal sealed class WindowsNotificationService : IDisposable {
     /// does not add it twice.
     /// </summary>
     public bool Register() {
-        NotificationManager? manager = null;
+        AppNotificationManager? manager = null;
         try {
-            manager = NotificationManager.Default;
+            manager = AppNotificationManager.Default;
             manager.NotificationInvoked += OnNotificationInvoked;
             manager.Register();
             _registered = true;
@@ -83,15 +80,15 @@ internal sealed class WindowsNotificationService : IDisposable {
             // the download wait.
             Uri? artworkUri = await CacheArtworkWithRetryAsync(artworkUrl, fallbackArtworkUrl).ConfigureAwait(false);
             AppLog.Info($"Notification artwork preparation completed. ArtworkAvailable={artworkUri != null}.");
-            NotificationManager manager = NotificationManager.Default;
-            if (manager.Setting != NotificationSetting.Enabled) {
+            AppNotificationManager manager = AppNotificationManager.Default;
+            if (manager.Setting != AppNotificationSetting.Enabled) {
                 System.Diagnostics.Trace.WriteLine($"heard: Windows notifications are unavailable ({manager.Setting}).");
                 return false;
             }
             if (shouldDeliver != null && !shouldDeliver()) {
                 return true;
             }
-            Toast notification = BuildSongNotification(title, artist, identificationId, artworkUri, spotifyLink);
+            AppNotification notification = BuildSongNotification(title, artist, identificationId, artworkUri, spotifyLink);
             manager.Show(notification);
             AppLog.Info($"Windows notification submitted. Id={notification.Id}; Title={title}; Artist={artist}.");
             return true;
@@ -104,7 +101,7 @@ internal sealed class WindowsNotificationService : IDisposable {
     /// <summary>
     /// The identification id is passed on with "!"; Clean would throw if it were null.
     /// </summary>
-    internal static Toast BuildSongNotification(
+    internal static AppNotification BuildSongNotification(
         string title,
         string artist,
         string? identificationId,
@@ -120,9 +117,9 @@ internal sealed class WindowsNotificationService : IDisposable {
     internal void ShowBackgroundStatus(bool listening) {
         if (!_registered) { return; }
         try {
-            NotificationManager manager = NotificationManager.Default;
-            if (manager.Setting != NotificationSetting.Enabled) { return; }
-            Toast notification = new(NativeNotificationPayload.Background(listening)) { SuppressDisplay = false };
+            AppNotificationManager manager = AppNotificationManager.Default;
+            if (manager.Setting != AppNotificationSetting.Enabled) { return; }
+            AppNotification notification = new(NativeNotificationPayload.Background(listening)) { SuppressDisplay = false };
             manager.Show(notification);
         } catch (Exception ex) {
             AppLog.Error("Windows background-status notification failed.", ex);
@@ -166,7 +163,7 @@ internal sealed class WindowsNotificationService : IDisposable {
             using FileStream stream = File.OpenRead(path);
             BitmapFrame? frame = BitmapDecoder.Create(
                 stream,
-                System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
+                BitmapCreateOptions.PreservePixelFormat,
                 BitmapCacheOption.OnLoad).Frames.FirstOrDefault();
             // Accepts only images from 1 to 512 pixels on each side, which matches what
             // EncodeNotificationArtwork produces.
@@ -179,41 +176,41 @@ internal sealed class WindowsNotificationService : IDisposable {
     internal static byte[] EncodeNotificationArtwork(Stream downloaded) {
         BitmapFrame? frame = BitmapDecoder.Create(
             downloaded,
-            System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
+            BitmapCreateOptions.PreservePixelFormat,
             BitmapCacheOption.OnLoad).Frames.FirstOrDefault();
         // Input larger than 4096 pixels on either side, or with no frame, is rejected before any
         // resize.
         if (frame is null || frame.PixelWidth is < 1 or > 4096 || frame.PixelHeight is < 1 or > 4096) {
             throw new InvalidDataException("Notification artwork has invalid image dimensions.");
         }
-        System.Windows.Media.Imaging.BitmapSource source = frame;
+        BitmapSource source = frame;
         int maximumDimension = Math.Max(frame.PixelWidth, frame.PixelHeight);
         if (maximumDimension > 512) {
             // Scales the longest side to 512 and keeps the aspect ratio; for example, 1024 x 768
             // becomes 512 x 384.
             double scale = 512d / maximumDimension;
-            System.Windows.Media.Imaging.TransformedBitmap resized = new(
+            TransformedBitmap resized = new(
                 frame,
                 new System.Windows.Media.ScaleTransform(scale, scale));
             // Frozen bitmaps can be read from whichever thread the download continues on.
             resized.Freeze();
             source = resized;
         }
-        System.Windows.Media.Imaging.JpegBitmapEncoder encoder = new() { QualityLevel = 90 };
+        JpegBitmapEncoder encoder = new() { QualityLevel = 90 };
         // Toast artwork is JPEG, so remove any alpha channel before writing pixels.
-        System.Windows.Media.Imaging.FormatConvertedBitmap opaque = new(
+        FormatConvertedBitmap opaque = new(
             source,
             System.Windows.Media.PixelFormats.Bgr24,
             null,
             0);
         opaque.Freeze();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(opaque));
+        encoder.Frames.Add(BitmapFrame.Create(opaque));
         using MemoryStream output = new();
         encoder.Save(output);
         return output.ToArray();
     }
 
-    private void OnNotificationInvoked(NotificationManager sender, NotificationInvocation args) {
+    private void OnNotificationInvoked(AppNotificationManager sender, AppNotificationActivatedEventArgs args) {
         AppLog.Info($"Windows notification invocation received. Arguments={args.Argument}");
         Invoked?.Invoke(ReadArgument(args.Argument, "identifiedAt"));
     }
@@ -239,7 +236,7 @@ internal sealed class WindowsNotificationService : IDisposable {
     /// </summary>
     public void Dispose() {
         try {
-            NotificationManager manager = NotificationManager.Default;
+            AppNotificationManager manager = AppNotificationManager.Default;
             manager.NotificationInvoked -= OnNotificationInvoked;
             if (_registered) { manager.Unregister(); }
         } catch { }
