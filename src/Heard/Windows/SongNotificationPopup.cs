@@ -13,7 +13,7 @@ namespace Heard.Windows;
 /// </summary>
 internal sealed class SongNotificationPopup : Window
 {
-    private readonly System.Windows.Controls.Image _artwork;
+    private readonly Image _artwork;
     private readonly DispatcherTimer _dismissTimer = new() { Interval = TimeSpan.FromSeconds(8) };
     private bool _closed;
     private bool _artworkPending = true;
@@ -53,20 +53,20 @@ internal sealed class SongNotificationPopup : Window
         // behind the close button.
         DockPanel.SetDock(close, Dock.Right);
         top.Children.Add(close);
-        var icon = new System.Windows.Controls.Image
+        var icon = new Image
         {
             Source = appearanceSource.Icon,
             Width = 18,
             Height = 18,
             Margin = new Thickness(0, 0, 8, 0),
-            VerticalAlignment = System.Windows.VerticalAlignment.Center
+            VerticalAlignment = VerticalAlignment.Center
         };
         DockPanel.SetDock(icon, Dock.Left);
         top.Children.Add(icon);
-        top.Children.Add(new TextBlock { Text = "heard · SONG DETECTED", FontSize = 11, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+        top.Children.Add(new TextBlock { Text = "heard · SONG DETECTED", FontSize = 11, VerticalAlignment = VerticalAlignment.Center });
         panel.Children.Add(top);
 
-        _artwork = new System.Windows.Controls.Image
+        _artwork = new Image
         {
             Name = "NotificationAlbumArt",
             Height = 120,
@@ -81,15 +81,15 @@ internal sealed class SongNotificationPopup : Window
             Name = "NotificationOpenSong",
             Margin = new Thickness(0, 12, 0, 0),
             Padding = new Thickness(10),
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left
+            HorizontalContentAlignment = HorizontalAlignment.Left
         };
         StyleButton(songButton);
         var songText = new StackPanel();
         var songTitle = new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
-        songTitle.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "ChromeHeading");
+        songTitle.SetResourceReference(TextBlock.ForegroundProperty, "ChromeHeading");
         songText.Children.Add(songTitle);
         var songArtist = new TextBlock { Text = artist, FontSize = 13, TextWrapping = TextWrapping.Wrap };
-        songArtist.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "ChromeMuted");
+        songArtist.SetResourceReference(TextBlock.ForegroundProperty, "ChromeMuted");
         songText.Children.Add(songArtist);
         songButton.Content = songText;
         songButton.ToolTip = "Open this song in heard";
@@ -109,7 +109,7 @@ internal sealed class SongNotificationPopup : Window
             ToolTip = "View this song in Spotify",
             Margin = new Thickness(0, 10, 0, 0),
             Padding = new Thickness(12, 8, 12, 8),
-            HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center
+            HorizontalContentAlignment = HorizontalAlignment.Center
         };
         StyleButton(spotify);
         spotify.Click += (_, _) =>
@@ -220,7 +220,7 @@ internal sealed class SongNotificationPopup : Window
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
         presenter.SetBinding(ContentPresenter.ContentProperty, new System.Windows.Data.Binding("Content") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
         presenter.SetBinding(FrameworkElement.HorizontalAlignmentProperty, new System.Windows.Data.Binding("HorizontalContentAlignment") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-        presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+        presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         borderFactory.AppendChild(presenter);
         button.Template = new ControlTemplate(typeof(Button)) { VisualTree = borderFactory };
         // Hover swaps the resource reference rather than a brush value, so a later theme change
