@@ -80,7 +80,7 @@ internal static class MusicPresenceDetector
         var minimumConfidence = Math.Clamp(settings.MinimumConfidence, 0.25, 0.85);
         var flatnessCeiling = preset switch { "sensitive" => 0.64, "conservative" => 0.55, _ => 0.60 };
         var crestFloor = preset switch { "sensitive" => 4.2, "conservative" => 6.0, _ => 5.0 };
-        var musicBandEnergyFloor = preset switch { "sensitive" => 0.003, "conservative" => 0.010, _ => 0.006 };
+        var bassEnergyFloor = preset switch { "sensitive" => 0.003, "conservative" => 0.010, _ => 0.006 };
         var upperPresenceEnergyFloor = preset switch { "sensitive" => 0.010, "conservative" => 0.030, _ => 0.018 };
         var outsideVoiceEnergyFloor = preset switch { "sensitive" => 0.04, "conservative" => 0.09, _ => 0.06 };
         var minimumAverageCrest = preset switch { "sensitive" => 4.3, "conservative" => 6.0, _ => 5.0 };
@@ -100,13 +100,13 @@ internal static class MusicPresenceDetector
             minimumConfidence = Math.Min(minimumConfidence, 0.25);
             outsideVoiceEnergyFloor = 0.025;
             upperPresenceEnergyFloor = 0.006;
-            musicBandEnergyFloor = 0.0015;
+            bassEnergyFloor = 0.0015;
             minimumAverageCrest = 3.6;
             speechPenaltyWeight = 0.06;
         }
 
         var fftBuffer = new Complex[FftSize];
-        double totalRms = 0;
+        double totalEnergy = 0;
         int totalSamples = 0;
         int activeFrames = 0;
         int tonalFrames = 0;
@@ -147,7 +147,7 @@ internal static class MusicPresenceDetector
                 fftBuffer[i].Y = 0;
             }
 
-            totalRms += energy;
+            totalEnergy += energy;
             totalSamples += FftSize;
             analyzableFrames++;
             var frameRms = Math.Sqrt(energy / FftSize);
@@ -215,7 +215,7 @@ internal static class MusicPresenceDetector
                         centroid is >= 70 and <= 9500 && zeroCrossingRate is >= 0.002 and <= 0.42;
             if (tonal) tonalFrames++;
 
-            var broadbandTonal = tonal && bassEnergy / total >= musicBandEnergyFloor &&
+            var broadbandTonal = tonal && bassEnergy / total >= bassEnergyFloor &&
                                  upperPresenceEnergy / total >= upperPresenceEnergyFloor &&
                                  outsideVoiceRatio >= outsideVoiceEnergyFloor;
             if (broadbandTonal)
@@ -233,7 +233,7 @@ internal static class MusicPresenceDetector
             var speechLike = voiceBandRatio >= speechVoiceBandFloor &&
                              centroid is >= 120 and <= 4200 &&
                              zeroCrossingRate is >= 0.006 and <= 0.32 &&
-                             (bassEnergy / total < musicBandEnergyFloor * 1.8 ||
+                             (bassEnergy / total < bassEnergyFloor * 1.8 ||
                               upperPresenceEnergy / total < upperPresenceEnergyFloor * 1.8 ||
                               outsideVoiceRatio < outsideVoiceEnergyFloor * 1.4);
             if (speechLike)
@@ -254,7 +254,7 @@ internal static class MusicPresenceDetector
         if (analyzableFrames == 0 || totalSamples == 0)
             return Empty("No analyzable audio frames were found.");
 
-        var rms = Math.Sqrt(totalRms / totalSamples);
+        var rms = Math.Sqrt(totalEnergy / totalSamples);
         var activityRatio = (double)activeFrames / analyzableFrames;
         if (activeFrames == 0)
             return new MusicPresenceResult(false, 0, "No frames exceeded the audio activity threshold.", analyzableFrames, rms, activityRatio, 0, 0, 0, 0, false, 1, 0, 0, 0, 0, 0, 0, 0);
@@ -287,7 +287,7 @@ internal static class MusicPresenceDetector
             0.20 * Clamp01(tonalRatioActive / Math.Min(1.0, minimumTonalRatio + 0.2)) +
             0.34 * Clamp01(broadbandTonalRatio / Math.Min(1.0, minimumBroadbandRatio + 0.18)) +
             0.10 * Clamp01(longestRunRatio / Math.Min(1.0, minimumContinuousRatio * 2)) +
-            0.06 * Clamp01(bassEnergyRatio / Math.Max(0.02, musicBandEnergyFloor * 4)) +
+            0.06 * Clamp01(bassEnergyRatio / Math.Max(0.02, bassEnergyFloor * 4)) +
             0.06 * Clamp01(upperPresenceEnergyRatio / Math.Max(0.05, upperPresenceEnergyFloor * 3)) +
             0.08 * Clamp01(outsideVoiceEnergyRatio / Math.Max(0.18, outsideVoiceEnergyFloor * 2.5)) -
             speechPenaltyWeight * Clamp01(speechLikeRatio / maximumSpeechRatio),
@@ -298,7 +298,7 @@ internal static class MusicPresenceDetector
                    broadbandTonalRatio >= minimumBroadbandRatio &&
                    longestRunRatio >= minimumContinuousRatio &&
                    outsideVoiceEnergyRatio >= outsideVoiceEnergyFloor &&
-                   bassEnergyRatio >= musicBandEnergyFloor &&
+                   bassEnergyRatio >= bassEnergyFloor &&
                    upperPresenceEnergyRatio >= upperPresenceEnergyFloor &&
                    averageCrest >= minimumAverageCrest &&
                    confidence >= minimumConfidence &&
@@ -321,7 +321,7 @@ internal static class MusicPresenceDetector
                                 ? "Broadband tonal energy was too brief or intermittent to qualify as music."
                                 : outsideVoiceEnergyRatio < outsideVoiceEnergyFloor
                                     ? "Too little energy was present outside the speech frequency band."
-                                    : bassEnergyRatio < musicBandEnergyFloor
+                                    : bassEnergyRatio < bassEnergyFloor
                                         ? "The sample did not contain enough sustained low-frequency musical energy."
                                         : upperPresenceEnergyRatio < upperPresenceEnergyFloor
                                             ? "The sample did not contain enough sustained upper-frequency musical energy."
